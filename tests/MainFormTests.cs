@@ -25,10 +25,7 @@ namespace 加密资源.Tests
             Directory.Delete(folder, true);
         }
 
-        private T Field<T>(string name) =>
-            (T) typeof(MainForm).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
-
-        private DataGridView Grid => Field<DataGridView>("dataGridViewFileList");
+        private DataGridView Grid => (DataGridView) form.Controls["dataGridViewFileList"];
 
         private string Log => form.Controls["textBoxLog"].Text;
 
