@@ -122,20 +122,28 @@ namespace 加密资源
             for (int index1 = 0; index1 < this.dataGridViewFileList.Rows.Count; ++index1)
             {
                 string path = this.dataGridViewFileList.Rows[index1].Cells[0].Value.ToString();
-                FileStream fileStream1 = File.OpenRead(path);
-                byte[] buffer = new byte[fileStream1.Length];
-                fileStream1.Read(buffer, 0, buffer.Length);
-                fileStream1.Close();
-                this.ShowInfo("加密文件：" + path);
-                // Only whole four-byte words that start before the last four bytes are XORed, so
-                // the final word and any tail are left as is. For a 10-byte file, bytes 0–7 change
-                // and 8–9 do not; files of four bytes or fewer are unchanged. XOR with the same
-                // key undoes itself, so a second pass restores the file.
-                for (int index2 = 0; index2 < buffer.Length - 4; index2 += 4)
-                    Array.Copy((Array) BitConverter.GetBytes(BitConverter.ToUInt32(buffer, index2) ^ 843285267U), 0, (Array) buffer, index2, 4);
-                FileStream fileStream2 = File.Create(path);
-                fileStream2.Write(buffer, 0, buffer.Length);
-                fileStream2.Close();
+                try
+                {
+                    FileStream fileStream1 = File.OpenRead(path);
+                    byte[] buffer = new byte[fileStream1.Length];
+                    fileStream1.Read(buffer, 0, buffer.Length);
+                    fileStream1.Close();
+                    this.ShowInfo("加密文件：" + path);
+                    // Only whole four-byte words that start before the last four bytes are XORed, so
+                    // the final word and any tail are left as is. For a 10-byte file, bytes 0–7 change
+                    // and 8–9 do not; files of four bytes or fewer are unchanged. XOR with the same
+                    // key undoes itself, so a second pass restores the file.
+                    for (int index2 = 0; index2 < buffer.Length - 4; index2 += 4)
+                        Array.Copy((Array) BitConverter.GetBytes(BitConverter.ToUInt32(buffer, index2) ^ 843285267U), 0, (Array) buffer, index2, 4);
+                    FileStream fileStream2 = File.Create(path);
+                    fileStream2.Write(buffer, 0, buffer.Length);
+                    fileStream2.Close();
+                }
+                catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
+                {
+                    // A missing, locked or read-only file is logged and skipped; the rest go on.
+                    this.ShowInfo("加密失败：" + path + " " + ex.Message);
+                }
             }
             this.buttonStart.Enabled = true;
             this.ShowInfo("全部加密完成");

@@ -88,8 +88,10 @@ namespace 加密资源.Tests
         {
             byte[] original = { 0, 1, 2, 3, 4, 5, 6, 7, 8, 9 };
             string ten = Write("ten.txt", original);
+            string gone = Write("gone.txt", 1, 2, 3, 4, 5, 6);
             string four = Write("four.txt", 1, 2, 3, 4);
-            Drop(ten, four);
+            Drop(ten, gone, four);
+            File.Delete(gone);
             var start = (Button) form.Controls["buttonStart"];
             start.Enabled = false;
             var pass = (Action) Delegate.CreateDelegate(typeof(Action), form, "ConvertedThread");
@@ -100,10 +102,11 @@ namespace 加密资源.Tests
             Assert.Equal(original.Select((b, i) => i < 8 ? (byte) (b ^ key[i % 4]) : b), File.ReadAllBytes(ten));
             Assert.Equal(new byte[] { 1, 2, 3, 4 }, File.ReadAllBytes(four));
             string[] lines = Log.Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
-            Assert.Equal(3, lines.Length);
+            Assert.Equal(4, lines.Length);
             Assert.EndsWith("加密文件：" + ten, lines[0]);
-            Assert.EndsWith("加密文件：" + four, lines[1]);
-            Assert.EndsWith("全部加密完成", lines[2]);
+            Assert.Contains("加密失败：" + gone, lines[1]);
+            Assert.EndsWith("加密文件：" + four, lines[2]);
+            Assert.EndsWith("全部加密完成", lines[3]);
             Assert.True(start.Enabled);
 
             pass();
