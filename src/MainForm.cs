@@ -20,8 +20,8 @@ namespace 加密资源
         public MainForm()
         {
             this.InitializeComponent();
-            // The worker thread reads grid rows and sets buttonStart.Enabled directly, and this
-            // line turns off the cross-thread exception that would otherwise be thrown.
+            // The worker thread reads grid rows directly, and this line turns off the cross-thread
+            // exception that would otherwise be thrown.
             Control.CheckForIllegalCrossThreadCalls = false;
         }
 
@@ -145,8 +145,8 @@ namespace 加密资源
                     this.ShowInfo("加密失败：" + path + " " + ex.Message);
                 }
             }
-            this.buttonStart.Enabled = true;
             this.ShowInfo("全部加密完成");
+            this.Invoke((Delegate) new MethodInvoker((() => this.buttonStart.Enabled = true)));
         }
 
         protected override void Dispose(bool disposing)
