@@ -110,8 +110,8 @@ namespace 加密资源
                 this.buttonStart.Enabled = false;
                 Thread thread = new Thread(new ThreadStart(this.ConvertedThread));
                 thread.SetApartmentState(ApartmentState.STA);
-                // As a background thread it is ended when the form closes, possibly between
-                // reading and rewriting a file.
+                // As a background thread it would be ended with the process, possibly between
+                // truncating and rewriting a file, so the form does not close while Start is disabled.
                 thread.IsBackground = true;
                 thread.Start();
             }
@@ -147,6 +147,13 @@ namespace 加密资源
             }
             this.ShowInfo("全部加密完成");
             this.Invoke((Delegate) new MethodInvoker((() => this.buttonStart.Enabled = true)));
+        }
+
+        protected override void OnFormClosing(FormClosingEventArgs e)
+        {
+            if (!this.buttonStart.Enabled)
+                e.Cancel = true;
+            base.OnFormClosing(e);
         }
 
         protected override void Dispose(bool disposing)

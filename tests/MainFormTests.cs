@@ -96,6 +96,8 @@ namespace 加密资源.Tests
             start.Enabled = false;
             var pass = (Action) Delegate.CreateDelegate(typeof(Action), form, "ConvertedThread");
 
+            form.Close();
+            Assert.False(form.IsDisposed);
             pass();
 
             byte[] key = BitConverter.GetBytes(843285267U);
