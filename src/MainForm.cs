@@ -105,9 +105,10 @@ namespace 加密资源
             {
                 if (MessageBox.Show("确定对文件进行加密吗？", "提示", MessageBoxButtons.YesNo) != DialogResult.Yes)
                     return;
-                // Start stays disabled until the worker finishes every file, so runs cannot
-                // overlap.
+                // Start and Clear stay disabled until the worker finishes every file, so runs cannot
+                // overlap and the list is not cleared under the worker.
                 this.buttonStart.Enabled = false;
+                this.buttonClear.Enabled = false;
                 Thread thread = new Thread(new ThreadStart(this.ConvertedThread));
                 thread.SetApartmentState(ApartmentState.STA);
                 // As a background thread it would be ended with the process, possibly between
@@ -146,7 +147,7 @@ namespace 加密资源
                 }
             }
             this.ShowInfo("全部加密完成");
-            this.Invoke((Delegate) new MethodInvoker((() => this.buttonStart.Enabled = true)));
+            this.Invoke((Delegate) new MethodInvoker((() => this.buttonStart.Enabled = this.buttonClear.Enabled = true)));
         }
 
         protected override void OnFormClosing(FormClosingEventArgs e)
