@@ -32,8 +32,6 @@ namespace 加密资源
 
         private void dataGridViewFileList_DragDrop(object sender, DragEventArgs e)
         {
-            // Duplicates are not filtered, so a file dropped twice is listed twice and its two
-            // passes cancel out.
             foreach (string fileName in (string[]) e.Data.GetData(DataFormats.FileDrop))
                 this.AddFileToList(fileName);
         }
@@ -68,6 +66,10 @@ namespace 加密资源
             {
                 if (!(strFileName.Substring(strFileName.Length - 4) == ".txt"))
                     return;
+                // A file listed twice would be XORed twice, and the two passes cancel out.
+                foreach (DataGridViewRow row in this.dataGridViewFileList.Rows)
+                    if ((string) row.Cells[0].Value == strFileName)
+                        return;
                 int num = this.dataGridViewFileList.Rows.Add();
                 if (num < 0)
                     return;
