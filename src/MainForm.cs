@@ -73,7 +73,7 @@ namespace 加密资源
                 int num = this.dataGridViewFileList.Rows.Add();
                 if (num < 0)
                     return;
-                this.dataGridViewFileList.Rows[num].Cells[0].Value = (object) strFileName;
+                this.dataGridViewFileList.Rows[num].Cells[0].Value = strFileName;
             }
         }
 
@@ -83,12 +83,12 @@ namespace 加密资源
             // thread.
             Info = "[" + DateTime.Now.ToLongTimeString() + "] " + Info;
             if (this.textBoxLog.InvokeRequired)
-                this.Invoke((Delegate) new MethodInvoker((() =>
+                this.Invoke(new MethodInvoker(() =>
                 {
                     this.textBoxLog.AppendText(Info);
                     this.textBoxLog.AppendText(Environment.NewLine);
                     this.textBoxLog.ScrollToCaret();
-                })));
+                }));
             else
             {
                 this.textBoxLog.AppendText(Info);
@@ -149,7 +149,7 @@ namespace 加密资源
                 }
             }
             this.ShowInfo("全部加密完成");
-            this.Invoke((Delegate) new MethodInvoker((() => this.buttonStart.Enabled = this.buttonClear.Enabled = true)));
+            this.Invoke(new MethodInvoker(() => this.buttonStart.Enabled = this.buttonClear.Enabled = true));
         }
 
         protected override void OnFormClosing(FormClosingEventArgs e)
@@ -179,7 +179,7 @@ namespace 加密资源
             this.dataGridViewFileList.AllowUserToResizeRows = false;
             this.dataGridViewFileList.Anchor = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right;
             this.dataGridViewFileList.ColumnHeadersHeightSizeMode = DataGridViewColumnHeadersHeightSizeMode.AutoSize;
-            this.dataGridViewFileList.Columns.AddRange((DataGridViewColumn) this.ColumnFileName);
+            this.dataGridViewFileList.Columns.AddRange(this.ColumnFileName);
             this.dataGridViewFileList.Location = new Point(12, 12);
             this.dataGridViewFileList.Name = "dataGridViewFileList";
             this.dataGridViewFileList.ReadOnly = true;
@@ -219,10 +219,10 @@ namespace 加密资源
             this.AutoScaleDimensions = new SizeF(6f, 12f);
             this.AutoScaleMode = AutoScaleMode.Font;
             this.ClientSize = new Size(781, 572);
-            this.Controls.Add((Control) this.buttonClear);
-            this.Controls.Add((Control) this.buttonStart);
-            this.Controls.Add((Control) this.textBoxLog);
-            this.Controls.Add((Control) this.dataGridViewFileList);
+            this.Controls.Add(this.buttonClear);
+            this.Controls.Add(this.buttonStart);
+            this.Controls.Add(this.textBoxLog);
+            this.Controls.Add(this.dataGridViewFileList);
             this.Name = "MainForm";
             this.StartPosition = FormStartPosition.CenterScreen;
             this.Text = "资源文件加密";
