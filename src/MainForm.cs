@@ -70,10 +70,10 @@ namespace 加密资源
                 foreach (DataGridViewRow row in this.dataGridViewFileList.Rows)
                     if ((string) row.Cells[0].Value == strFileName)
                         return;
-                int num = this.dataGridViewFileList.Rows.Add();
-                if (num < 0)
+                int rowIndex = this.dataGridViewFileList.Rows.Add();
+                if (rowIndex < 0)
                     return;
-                this.dataGridViewFileList.Rows[num].Cells[0].Value = strFileName;
+                this.dataGridViewFileList.Rows[rowIndex].Cells[0].Value = strFileName;
             }
         }
 
