@@ -64,7 +64,7 @@ namespace 加密资源
             }
             else
             {
-                if (!(strFileName.Substring(strFileName.Length - 4) == ".txt"))
+                if (strFileName.Substring(strFileName.Length - 4) != ".txt")
                     return;
                 // A file listed twice would be XORed twice, and the two passes cancel out.
                 foreach (DataGridViewRow row in this.dataGridViewFileList.Rows)
